@@ -1,4 +1,4 @@
-// Replacement for the CommonAPI mod, written from the plug-in's calls alone: its GUID, the submodule attribute,
+// Replacement for the mod behind the plug-in's CommonAPI namespaces, written from the plug-in's calls alone: its GUID, the submodule attribute,
 // the proto registry's name and the localization module, which keeps the registered texts.
 using System;
 using System.Collections.Generic;

@@ -81,23 +81,14 @@ public static class LDB
     public static TechProtoSet techs;
 }
 
+/// <summary>Only whether the tech is unlocked is kept; the game's research progress is not rebuilt.</summary>
 public struct TechState
 {
     public bool unlocked;
-    public int curLevel;
-    public int maxLevel;
-    public long hashUploaded;
-    public long hashNeeded;
-    public int pointsPerHash;
 
     public TechState(bool unlocked, int curLevel, int maxLevel, long hashUploaded, long hashNeeded, int pointsPerHash)
     {
         this.unlocked = unlocked;
-        this.curLevel = curLevel;
-        this.maxLevel = maxLevel;
-        this.hashUploaded = hashUploaded;
-        this.hashNeeded = hashNeeded;
-        this.pointsPerHash = pointsPerHash;
     }
 }
 

@@ -1,5 +1,5 @@
-// Replacement for the LDBTool mod, written from the plug-in's calls alone: the two data actions, the protos kept
-// for the data load, and the data-load routine that the game's loading calls.
+// Replacement for the data tool mod behind the plug-in's xiaoye97.LDBTool calls, written from those calls alone:
+// the two data actions, the protos kept for the data load, and the data-load routine that the game's loading calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -154,7 +154,7 @@ namespace UnityEngine
                 return null;
             }
 
-            var bundle = new AssetBundle { name = Path.GetFileName(path) };
+            var bundle = new AssetBundle();
             foreach (var line in File.ReadAllLines(path).Where(line => !line.StartsWith("#")))
             {
                 var parts = line.Split('=');
