@@ -58,7 +58,7 @@ foreach (dynamic window in new object[] { new UIStationWindow(), new UIControlPa
     Show("check clicked again");
 }
 
-// A piler fed single items, and a pile sorter set to 4 holding 8 items.
+// A piler fed single items, and pile sorters set to 4 and to 1, each holding 8 items.
 var piler = new PilerComponent();
 for (var update = 0; update < 12; update++)
 {
@@ -71,6 +71,8 @@ for (var update = 0; update < 12; update++)
 
 var sorter = new InserterComponent { stackOutput = 4, itemId = 1101, itemCount = 8 };
 Console.WriteLine($"Pile sorter set to 4 puts a stack of {sorter.InternalUpdate_Bidirectional().stack} on the belt; its setting is {sorter.stackOutput} again");
+var singleSorter = new InserterComponent { stackOutput = 1, itemId = 1101, itemCount = 8 };
+Console.WriteLine($"Pile sorter set to 1 puts a stack of {singleSorter.InternalUpdate_Bidirectional().stack} on the belt");
 
 // A cargo container holding stacks 2, 5 and 8, the last one turned on its side.
 var container = new CargoContainer(4) { cursor = 3 };

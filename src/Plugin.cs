@@ -1175,8 +1175,9 @@ namespace StackingEnhancement
             {
                 __state = __instance.stackOutput;
                 var maxPilerStack = GetMaxPilerStack();
-                // Never lowers a sorter that is already set above the current limit.
-                if (maxPilerStack > __instance.stackOutput)
+                // Raises only a sorter set to the default 4-layer cap, so a lower setting is kept,
+                // and never lowers a sorter that is already set above the current limit.
+                if (__instance.stackOutput >= DefaultPilerStack && maxPilerStack > __instance.stackOutput)
                 {
                     __instance.stackOutput = (byte)maxPilerStack;
                 }

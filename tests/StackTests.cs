@@ -37,12 +37,14 @@ namespace StackingEnhancement.Tests
             Assert.Equal(4, sorter.stackOutput);
         }
 
-        [Fact]
-        public void PileSorterSetAboveTheLevelKeepsItsOwn()
+        [Theory]
+        [InlineData(7)]
+        [InlineData(1)]
+        public void PileSorterSetAboveTheLevelOrBelowTheDefaultCapKeepsItsOwn(byte stackOutput)
         {
             Host.StartGame(5);
-            var sorter = new InserterComponent { stackOutput = 7, itemId = 1101, itemCount = 8 };
-            Assert.Equal(7, sorter.InternalUpdate_Bidirectional().stack);
+            var sorter = new InserterComponent { stackOutput = stackOutput, itemId = 1101, itemCount = 8 };
+            Assert.Equal(stackOutput, sorter.InternalUpdate_Bidirectional().stack);
         }
     }
 }
