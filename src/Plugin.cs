@@ -872,7 +872,7 @@ namespace StackingEnhancement
             }
 
             var automatic = station.pilerCount == 0;
-            if ((UnityEngine.Object)slider != null)
+            if (slider != null)
             {
                 slider.maxValue = maxStackLevel;
                 slider.value = automatic ? maxStackLevel : station.pilerCount;
@@ -884,17 +884,17 @@ namespace StackingEnhancement
                 slider.colors = colors;
             }
 
-            if ((UnityEngine.Object)sliderFillImage != null)
+            if (sliderFillImage != null)
             {
                 sliderFillImage.color = automatic ? SliderAutoNormalColor : SliderFixedNormalColor;
             }
 
-            if ((UnityEngine.Object)techPilerCheck != null)
+            if (techPilerCheck != null)
             {
                 techPilerCheck.enabled = automatic;
             }
 
-            if ((UnityEngine.Object)valueText != null)
+            if (valueText != null)
             {
                 valueText.text = (automatic ? maxStackLevel : station.pilerCount).ToString();
             }
